@@ -217,11 +217,19 @@ public static class DungeonVideoPatch
         player.renderMode = UnityEngine.Video.VideoRenderMode.APIOnly;
 
         // Wait for video to be prepared
+        bool failed = false;
+        player.errorReceived += (source, message) => failed = true;
         player.Prepare();
-        // Prepare is asynchronous; the texture is only valid once isPrepared is true. If
-        // preparation never completes, this loop never exits and the overlay stays up.
-        while (!player.isPrepared)
+        // Prepare is asynchronous; the texture is only valid once isPrepared is true. A file that
+        // cannot be prepared reports an error, which ends the wait and removes the overlay.
+        while (!player.isPrepared && !failed)
             yield return null;
+        if (failed)
+        {
+            GameObject.Destroy(canvasGo);
+            BurialVideoPlugin.PluginLogger?.LogWarning("[VideoMod] Video could not be prepared – skipping playback.");
+            yield break;
+        }
 
         // Assign the video texture
         videoImage.texture = player.texture;

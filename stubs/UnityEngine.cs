@@ -180,7 +180,10 @@ namespace UnityEngine.Video
         public bool isPlaying { get; private set; }
         public Texture texture { get; private set; }
 
-        // Asynchronous: the player becomes prepared at the next frame, and only for a file with a movie header.
+        public delegate void ErrorEventHandler(VideoPlayer source, string message);
+        public event ErrorEventHandler errorReceived;
+
+        // Asynchronous: at the next frame the player becomes prepared, or without a movie header reports an error.
         public void Prepare() => preparing = true;
 
         public void Play()
@@ -208,7 +211,11 @@ namespace UnityEngine.Video
         {
             byte[] data = File.Exists(url) ? File.ReadAllBytes(url) : new byte[0];
             int at = data.AsSpan().IndexOf("mvhd"u8);
-            if (at < 0) return;
+            if (at < 0)
+            {
+                errorReceived?.Invoke(this, "No movie header in " + url);
+                return;
+            }
             // After the box type: version and flags, then creation and modification times, 64-bit in version 1.
             var header = data.AsSpan(at + 4);
             bool version1 = header[0] == 1;

@@ -139,11 +139,15 @@ public class OverlayTests : GameTest
     }
 
     [Fact]
-    public void AVideoMissingAtTheVisitIsSkippedWithAWarningAndNoOverlay()
+    public void AVideoMissingOrUnpreparableIsSkippedWithAWarningAndNoOverlay()
     {
         string log = Frames("Crypt");
         Assert.Contains("[VideoMod] Video file missing – skipping playback.", log);
         Assert.DoesNotContain("Playing", log);
+        Assert.Empty(Canvases);
+
+        File.WriteAllText(VideoPath, "no movie header");
+        Assert.Contains("[VideoMod] Video could not be prepared", Frames("Meadows", "Crypt", "Crypt"));
         Assert.Empty(Canvases);
     }
 }
